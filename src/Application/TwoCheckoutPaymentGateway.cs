@@ -113,11 +113,11 @@ public sealed class TwoCheckoutPaymentGateway : PaymentGatewayBase, IPaymentPlug
             ExternalReference: reference,
             ReturnUrl: instruction.ReturnUrl,
             Mode: ConfiguredMode(),
-            Email: instruction.PayerEmail,
+            PayerEmail: instruction.PayerEmail,
             Language: instruction.Language,
-            Name: instruction.PayerName,
-            Phone: instruction.PayerPhone,
-            Country: instruction.BillingCountry), Require("secret_word"));
+            PayerName: instruction.PayerName,
+            PayerPhone: instruction.PayerPhone,
+            BillingCountry: instruction.BillingCountry), Require("secret_word"));
         // No request goes to 2Checkout here, so the result is already complete and ct is not used.
         return Task.FromResult(new PaymentSession(reference, link));
     }
