@@ -65,8 +65,7 @@ internal sealed class TwoCheckoutApiClient : ITwoCheckoutApi
         var body = new { amount = TwoCheckoutAmounts.ToDecimal(amountMinor, currency), reason };
         if (!await CallAsync<bool>(HttpMethod.Post, $"orders/{Uri.EscapeDataString(refNo)}/refund/", body, ct))
         {
-            throw new TwoCheckoutApiException(TwoCheckoutFailureKind.Unreadable, HttpStatusCode.OK,
-                "2Checkout did not confirm the refund.");
+            throw Failed(TwoCheckoutFailureKind.Unreadable, HttpStatusCode.OK, "2Checkout did not confirm the refund.");
         }
     }
 
