@@ -66,15 +66,20 @@ public sealed class GatewayJobTests
     {
         using var shop = new Shop();
         var id = await shop.PayAsync("INV-4", 1000);
+        var euros = await shop.PayAsync("INV-4E", 1000, "978");
         var gateway = shop.Gateway();
 
         var first = await gateway.RefundAsync(new RefundInstruction("r-1", id, 500), default);
         var retry = await gateway.RefundAsync(new RefundInstruction("r-1", id, 500), default);
+        var inEuros = await gateway.RefundAsync(new RefundInstruction("e-1", euros, 500, Currency: "978"), default);
 
         Assert.Equal(first, retry);
         Assert.Equal(5.00m, shop.TwoCheckout.Orders[0].Refunded);
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             gateway.RefundAsync(new RefundInstruction("r-1", id, 600), default));
+        Assert.Equal(shop.TwoCheckout.Orders[1].RefNo + "-e-1", inEuros);
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            gateway.RefundAsync(new RefundInstruction("e-2", euros, 500), default));
     }
 
     [Fact]

@@ -61,9 +61,9 @@ internal sealed class Shop : IDisposable
         Http.GetAsync(new Uri(_root, "checkout/buy/" + new Uri(link).Query));
 
     /// <summary>Starts a payment and pays it; returns the gateway order id.</summary>
-    public async Task<string> PayAsync(string order, long amountMinor)
+    public async Task<string> PayAsync(string order, long amountMinor, string? currency = null)
     {
-        var session = await Gateway().CreatePaymentAsync(Invoice(order, amountMinor), default);
+        var session = await Gateway().CreatePaymentAsync(Invoice(order, amountMinor, currency), default);
         (await OpenAsync(session.RedirectUrl)).EnsureSuccessStatusCode();
         return session.GatewayOrderId;
     }
