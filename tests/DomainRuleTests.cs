@@ -2,6 +2,7 @@ using System.Text;
 using System.Web;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Domain;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Domain.Enums;
+using TwoCheckoutApi;
 
 namespace Renrelia.Hostpanel.Plugins.TwoCheckout.Tests;
 
@@ -22,7 +23,7 @@ public sealed class DomainRuleTests
             new Uri(TwoCheckoutBuyLinks.Create(link with { Mode = TwoCheckoutMode.Test }, "word")).Query);
 
         Assert.Equal(
-            Shop.Hmac("word", "3EUR11hostpanel-A519.999Café ☕118redirect19https://r/x?a=1&b=27PRODUCT"),
+            TwoCheckoutStandIn.Hmac("word", "3EUR11hostpanel-A519.999Café ☕118redirect19https://r/x?a=1&b=27PRODUCT"),
             live["signature"]);
         Assert.Equal(live["signature"], test["signature"]);
         Assert.Equal((null, "1"), (live["test"], test["test"]));
@@ -32,7 +33,7 @@ public sealed class DomainRuleTests
     [Fact]
     public void Api_signature_covers_merchant_and_date_with_their_lengths()
     {
-        Assert.Equal(Shop.Hmac("key", "3ABC192026-01-02 03:04:05"),
+        Assert.Equal(TwoCheckoutStandIn.Hmac("key", "3ABC192026-01-02 03:04:05"),
             TwoCheckoutSignatures.ForApi("ABC", "2026-01-02 03:04:05", "key"));
     }
 
@@ -51,7 +52,7 @@ public sealed class DomainRuleTests
     [Fact]
     public void Ipn_signature_basis_leaves_every_signature_out()
     {
-        var signature = Shop.Hmac("key", "11" + "12");
+        var signature = TwoCheckoutStandIn.Hmac("key", "11" + "12");
         bool Valid(string body) => TwoCheckoutIpnSignatures.IsValid(TwoCheckoutIpnForm.Parse(Encoding.UTF8.GetBytes(body)), "key");
 
         Assert.True(Valid($"X=1&HASH=h&Y=2&SIGNATURE_SHA3_256=s&SIGNATURE_SHA2_256={signature.ToUpperInvariant()}"));
@@ -66,7 +67,7 @@ public sealed class DomainRuleTests
 
         var answer = TwoCheckoutIpnSignatures.Acknowledgement(form, "key", new DateTimeOffset(2026, 3, 4, 7, 6, 7, TimeSpan.FromHours(2)));
 
-        var hash = Shop.Hmac("key", "17" + "5Café" + "1420260101000000" + "1420260304050607");
+        var hash = TwoCheckoutStandIn.Hmac("key", "17" + "5Café" + "1420260101000000" + "1420260304050607");
         Assert.Equal($"<sig algo=\"sha256\" date=\"20260304050607\">{hash}</sig>", answer);
     }
 

@@ -8,6 +8,7 @@ using Renrelia.Hostpanel.Plugins.TwoCheckout.Application.Exceptions;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Infrastructure;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Infrastructure.Configuration;
+using TwoCheckoutApi;
 
 namespace Renrelia.Hostpanel.Plugins.TwoCheckout.Tests;
 
@@ -61,7 +62,7 @@ public sealed class InfrastructureRuleTests
         using var shop = new Shop();
         var host = new RecordingHost();
         var body = "IPN_DATE=20260101000000&REFNOEXT=other-1&SIGNATURE_SHA2_256=" +
-            Shop.Hmac(Shop.SecretKey, "1420260101000000" + "7other-1");
+            TwoCheckoutStandIn.Hmac(Shop.SecretKey, "1420260101000000" + "7other-1");
 
         var reply = await shop.Gateway(new FixedTime(new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero)))
             .HandleAsync(new PluginCall(PluginArea.IpnCallback, Encoding.UTF8.GetBytes(body), host), default);

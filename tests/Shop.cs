@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using Hostpanel.Sdk.Plugins.Host;
 using Hostpanel.Sdk.Plugins.Payment;
 using Hostpanel.Sdk.Plugins.Store;
@@ -47,9 +45,6 @@ internal sealed class Shop : IDisposable
     public static PaymentInstruction Invoice(string order, long amountMinor, string? currency = null,
         string returnUrl = "https://panel.example/return") =>
         new(order, amountMinor, currency, "Hosting " + order, returnUrl);
-
-    public static string Hmac(string key, string text) =>
-        Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(text)));
 
     public TwoCheckoutPaymentGateway Gateway(TimeProvider? time = null) => new(
         new ConfigurationBuilder().AddInMemoryCollection(

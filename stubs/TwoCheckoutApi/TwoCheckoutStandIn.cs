@@ -263,7 +263,8 @@ public sealed class TwoCheckoutStandIn(string merchantCode, string secretKey, st
 
     private static string Serialize(string value) => Encoding.UTF8.GetByteCount(value) + value;
 
-    private static string Hmac(string key, string message) => Convert.ToHexStringLower(
+    /// <summary>The lowercase hex HMAC-SHA256 of the message, as 2Checkout signs with its secrets.</summary>
+    public static string Hmac(string key, string message) => Convert.ToHexStringLower(
         HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(message)));
 
     private static bool SameHex(string expected, string? given) => given is not null
