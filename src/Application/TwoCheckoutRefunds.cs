@@ -51,7 +51,7 @@ internal sealed class TwoCheckoutRefunds
         ITwoCheckoutApi client, TwoCheckoutRefundTerms terms, string refundId, CancellationToken ct)
     {
         var key = TwoCheckoutRefundJournal.KeyFor(refundId);
-        var attempt = 1;
+        var attempt = TwoCheckoutRefundJournal.FirstAttempt;
         string? releasedEntry = null;
 
         if (TwoCheckoutRefundJournal.Read(await _records.ReadAsync(key, ct)) is { } earlier)
@@ -91,7 +91,7 @@ internal sealed class TwoCheckoutRefunds
 
         var started = TwoCheckoutRefundJournal.Started(terms.AmountMinor, attempt);
         // Only attempt 1 may find the entry absent; later attempts overwrite the entry read above.
-        if (!await _records.StartAsync(key, started, isFirstAttempt: attempt == 1, ct))
+        if (!await _records.StartAsync(key, started, isFirstAttempt: attempt == TwoCheckoutRefundJournal.FirstAttempt, ct))
         {
             // Another call created the first entry first, so this one sends nothing.
             throw new InvalidOperationException(
