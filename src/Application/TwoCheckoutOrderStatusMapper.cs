@@ -77,11 +77,9 @@ internal static class TwoCheckoutOrderStatusMapper
     /// <returns>The complete Orders.</returns>
     private static List<TwoCheckoutOrder> Complete(IReadOnlyList<TwoCheckoutOrder> orders)
     {
-        List<TwoCheckoutOrder> standing = orders
+        return orders
             .Where(o => StatusOf(o) == TwoCheckoutOrderStatus.Complete)
             .ToList();
-
-        return standing;
     }
 
     /// <summary>What an Order on 2Checkout is standing in, read from its status name, with a name this code does not

@@ -33,10 +33,9 @@ internal static class TwoCheckoutIpnSignatures
             return false;
         }
 
-        var serialized = form.Fields;
         // Repeated names each contribute in their own position, so reordering Fields changes the
         // basis.
-        var basis = string.Concat(serialized
+        var basis = string.Concat(form.Fields
             .Where(field => !TwoCheckoutIpnFields.IsSignature(field.Key))
             .Select(field => TwoCheckoutSignatures.Serialize(field.Value)));
 
