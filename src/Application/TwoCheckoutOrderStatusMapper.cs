@@ -27,12 +27,12 @@ internal static class TwoCheckoutOrderStatusMapper
         {
             // This is the status of the last Order in the order given, whatever that status is. It
             // is null when there are no Orders.
-            string? closedBy = orders.Select(o => o.Status).LastOrDefault();
+            string? lastStatus = orders.Select(o => o.Status).LastOrDefault();
             // The count check is needed because All is true on an empty list. No Orders at all
             // must read as Awaiting, not Unexpected.
             return orders.Count > 0 && orders.All(o => StatusOf(o) is TwoCheckoutOrderStatus.Cancelled or TwoCheckoutOrderStatus.Refunded)
-                ? Reading(GatewayPaymentState.Unexpected, closedBy)
-                : Reading(GatewayPaymentState.Awaiting, closedBy);
+                ? Reading(GatewayPaymentState.Unexpected, lastStatus)
+                : Reading(GatewayPaymentState.Awaiting, lastStatus);
         }
 
         // Where several Orders are complete, the raw status is taken from the first.

@@ -41,10 +41,10 @@ internal sealed class TwoCheckoutPaidOrders
 
         // The reference number of a paid Order is kept so that the Order can be read by it later.
         if (reading.Status.State == GatewayPaymentState.Authentic
-            && reading.Status.TransactionId is string userReference)
+            && reading.Status.TransactionId is string refNo)
         {
             // A full store is only logged inside KeepAsync, so the paid reading is still returned.
-            await KeepAsync(expectation.ExternalReference, userReference, ct)
+            await KeepAsync(expectation.ExternalReference, refNo, ct)
                 .ConfigureAwait(false);
         }
 

@@ -94,8 +94,8 @@ public sealed class TwoCheckoutPaymentGateway : PaymentGatewayBase, IPaymentPlug
         ArgumentNullException.ThrowIfNull(instruction);
 
         // A relative, http or unparsable return URL is refused before any link is built or signed.
-        if (!(Uri.TryCreate(instruction.ReturnUrl, UriKind.Absolute, out var returnUriOk) &&
-              returnUriOk.Scheme == Uri.UriSchemeHttps))
+        if (!(Uri.TryCreate(instruction.ReturnUrl, UriKind.Absolute, out var returnUri) &&
+              returnUri.Scheme == Uri.UriSchemeHttps))
         {
             throw new ArgumentException("The return URL must be an absolute https address.", nameof(instruction));
         }
