@@ -5,7 +5,6 @@ using global::Hostpanel.Sdk.Plugins.Payment;
 using global::Hostpanel.Sdk.Plugins.Store;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Domain;
-using Renrelia.Hostpanel.Plugins.TwoCheckout.Domain.Enums;
 using Microsoft.Extensions.Logging;
 
 /// <summary>What an order of payment at 2Checkout is held to mean, decided by reading the Orders 2Checkout holds

@@ -5,7 +5,6 @@ using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Lifecycle;
 using Hostpanel.Sdk.Plugins.Payment;
 using Hostpanel.Sdk.Plugins.Store;
-using Renrelia.Hostpanel.Plugins.TwoCheckout.Application;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Application.Exceptions;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.TwoCheckout.Domain;

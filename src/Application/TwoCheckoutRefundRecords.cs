@@ -1,5 +1,4 @@
 using Hostpanel.Sdk.Plugins.Store;
-using Renrelia.Hostpanel.Plugins.TwoCheckout.Application.Interfaces;
 
 namespace Renrelia.Hostpanel.Plugins.TwoCheckout.Application;
 

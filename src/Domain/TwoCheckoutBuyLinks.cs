@@ -1,5 +1,3 @@
-using Renrelia.Hostpanel.Plugins.TwoCheckout.Domain.Enums;
-
 namespace Renrelia.Hostpanel.Plugins.TwoCheckout.Domain;
 
 /// <summary>Builds a 2Checkout purchase link — the charge, signed so its price cannot be altered.</summary>

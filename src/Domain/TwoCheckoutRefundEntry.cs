@@ -12,6 +12,4 @@ internal sealed record TwoCheckoutRefundEntry(
     TwoCheckoutRefundProgress Progress,
     long AmountMinor,
     int Attempt,
-    string? Reference)
-{
-}
+    string? Reference);

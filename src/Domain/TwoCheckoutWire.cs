@@ -1,7 +1,5 @@
 namespace Renrelia.Hostpanel.Plugins.TwoCheckout.Domain;
 
-using System.Text.Json.Serialization;
-
 /// <summary>Turns a value taken from 2Checkout into a value whose meaning the rest of the code commits to, so that a
 /// vocabulary it has not used before neither throws nor is taken as something it is not.</summary>
 internal static class TwoCheckoutWire
