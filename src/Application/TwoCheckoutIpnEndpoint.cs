@@ -43,7 +43,7 @@ internal sealed class TwoCheckoutIpnEndpoint
             return Text(HttpStatusCode.Forbidden, UnverifiedBody);
         }
 
-        string externalReference = form.First(TwoCheckoutIpnFields.ExternalReference);
+        string? externalReference = form.First(TwoCheckoutIpnFields.ExternalReference);
         // Only a reference in this plugin's own form is passed on, and only where the host offers
         // the payment API. In every other case the notification is still acknowledged. The
         // notification only prompts a fresh read, and its content sets no status.

@@ -36,7 +36,7 @@ internal static class TwoCheckoutOrderStatusMapper
         }
 
         // Where several Orders are complete, the raw status is taken from the first.
-        string rawStatus = standing[0].Status;
+        string? rawStatus = standing[0].Status;
         // With two complete Orders this is null, so the reading is Awaiting with the second part
         // set, even though both are complete.
         TwoCheckoutPaidOrder? trusted = FindPaidOrder(orders, expectation);

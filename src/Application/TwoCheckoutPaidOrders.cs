@@ -70,7 +70,7 @@ internal sealed class TwoCheckoutPaidOrders
     public async Task<TwoCheckoutPaidOrder?> FindAsync(
         ITwoCheckoutApi client,
         TwoCheckoutExpectation expectation,
-        string refNo,
+        string? refNo,
         CancellationToken ct)
     {
         IReadOnlyList<TwoCheckoutOrder> orders;
