@@ -7,8 +7,8 @@ using Renrelia.Hostpanel.Plugins.TwoCheckout.Application.Exceptions;
 
 namespace Renrelia.Hostpanel.Plugins.TwoCheckout.Tests;
 
-/// <summary>One test a job, through the gateway as the host builds it, against the 2Checkout stand-in.</summary>
-public sealed class GatewayJobTests
+/// <summary>What the host asks of the gateway, through the gateway as the host builds it, against the 2Checkout stand-in.</summary>
+public sealed class GatewayTests
 {
     [Fact]
     public async Task Start_a_payment_signs_the_buy_link_and_refuses_a_plain_return_url()
