@@ -34,7 +34,7 @@ internal static class TwoCheckoutSignatures
 
     /// <summary>The signature on an API request, taken over the merchant code followed by the date.</summary>
     /// <param name="merchantCode">The identifier of the account.</param>
-    /// <param name="date">The date being passed in the X-Avangate-Date header.</param>
+    /// <param name="date">The date being passed in the X-Avangate-Authentication header.</param>
     /// <param name="secretKey">The secret key of that account.</param>
     /// <returns>The signature.</returns>
     public static string ForApi(string merchantCode, string date, string secretKey)
