@@ -253,7 +253,7 @@ public sealed class TwoCheckoutPaymentGateway : PaymentGatewayBase, IPaymentPlug
         return call.Area switch
         {
             PluginArea.IpnCallback => await _ipn.HandleAsync(call, Require("secret_key"), ct),
-            _ => PluginReply.Problem(403, CallbackOnlyCode),
+            _ => PluginReply.Problem((int)HttpStatusCode.Forbidden, CallbackOnlyCode),
         };
     }
 
@@ -295,7 +295,7 @@ public sealed class TwoCheckoutPaymentGateway : PaymentGatewayBase, IPaymentPlug
         if (!TwoCheckoutIdentifiers.IsMerchantCode(code))
         {
             throw new InvalidOperationException("2Checkout: the 'merchant_code' setting must be " +
-                "1 to 64 letters, digits, dots, hyphens or underscores.");
+                $"1 to {TwoCheckoutIdentifiers.MaxMerchantCodeLength} letters, digits, dots, hyphens or underscores.");
         }
 
         return code;
